@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using AirFlyout.Utils;
 
 namespace AirFlyout.Services;
 

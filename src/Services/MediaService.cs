@@ -495,7 +495,7 @@ public sealed class MediaService : IDisposable
         {
             // The placeholder snapshot still reports one slot so the UI has a count of at least 1.
             ApplyStabilized(seq, new MediaSnapshot(
-                HasMedia: false, Title: string.Empty, Artist: string.Empty, IsPlaying: false,
+                HasSession: false, Title: string.Empty, Artist: string.Empty, IsPlaying: false,
                 Thumbnail: null, AccentColor: null, SessionCount: 1, ActiveSessionIndex: 0,
                 Sessions: null));
             return;
@@ -517,7 +517,7 @@ public sealed class MediaService : IDisposable
             if (string.IsNullOrWhiteSpace(title) && string.IsNullOrWhiteSpace(artist))
             {
                 ApplyStabilized(seq, new MediaSnapshot(
-                    HasMedia: false, Title: string.Empty, Artist: string.Empty, IsPlaying: false,
+                    HasSession: false, Title: string.Empty, Artist: string.Empty, IsPlaying: false,
                     Thumbnail: null, AccentColor: null, SessionCount: 1, ActiveSessionIndex: 0,
                     Sessions: null));
                 return;
@@ -616,7 +616,7 @@ public sealed class MediaService : IDisposable
                         primaryDispIdx = dispSessions.Count;
                         dispSessions.Add(new MediaSessionPreview(
                             Index: i,
-                            AppUserModelId: sourceApp,
+                            SourceAppId: sourceApp,
                             Brand: brand,
                             Title: title,
                             Artist: artist,
@@ -640,7 +640,7 @@ public sealed class MediaService : IDisposable
             {
                 dispSessions.Add(new MediaSessionPreview(
                     Index: 0,
-                    AppUserModelId: sourceApp,
+                    SourceAppId: sourceApp,
                     Brand: brand,
                     Title: title,
                     Artist: artist,
@@ -655,16 +655,16 @@ public sealed class MediaService : IDisposable
 
             if (_disposed || seq < Interlocked.Read(ref _refreshSeq)) return;
             ApplyStabilized(seq, new MediaSnapshot(
-                HasMedia: true, Title: title, Artist: artist, IsPlaying: playbackIsPlaying,
+                HasSession: true, Title: title, Artist: artist, IsPlaying: playbackIsPlaying,
                 Thumbnail: thumbnail, AccentColor: accent,
                 SessionCount: dispCount, ActiveSessionIndex: dispActive,
                 PositionSeconds: trackPosSeconds, DurationSeconds: trackDurationSeconds,
-                PositionUpdatedUtc: trackUpdatedUtc,
-                SourceAppUserModelId: sourceApp,
-                SourceBrand: brand,
-                IsShuffleEnabled: canShuffle,
+                TimelineUpdatedUtc: trackUpdatedUtc,
+                SourceAppId: sourceApp,
+                Brand: brand,
+                CanShuffle: canShuffle,
                 IsShuffleActive: isShuffle,
-                IsRepeatEnabled: canRepeat,
+                CanRepeat: canRepeat,
                 RepeatMode: repeatMode,
                 Sessions: dispSessions));
         }
@@ -674,7 +674,7 @@ public sealed class MediaService : IDisposable
             // bridged by the grace period.
             if (!_disposed)
                 ApplyStabilized(seq, new MediaSnapshot(
-                    HasMedia: false, Title: string.Empty, Artist: string.Empty, IsPlaying: false,
+                    HasSession: false, Title: string.Empty, Artist: string.Empty, IsPlaying: false,
                     Thumbnail: null, AccentColor: null, SessionCount: 1, ActiveSessionIndex: 0,
                     Sessions: null));
         }
@@ -717,7 +717,7 @@ public sealed class MediaService : IDisposable
 
             var preview = new MediaSessionPreview(
                 Index: rawIdx,
-                AppUserModelId: sourceApp,
+                SourceAppId: sourceApp,
                 Brand: brand,
                 Title: title,
                 Artist: artist,
