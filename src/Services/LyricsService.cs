@@ -94,6 +94,11 @@ public sealed class LyricsService : IDisposable
             $"AirFlyout/{version} (+https://airflyout.example)");
     }
 
+    /// <summary>
+    /// Uses the given client as it is, for tests that answer requests without the network.
+    /// </summary>
+    internal LyricsService(HttpClient httpClient) => _httpClient = httpClient;
+
     internal static string CleanTrackTitle(string title)
     {
         if (string.IsNullOrWhiteSpace(title))

@@ -1,0 +1,63 @@
+using AirFlyout.Services;
+using Xunit;
+
+namespace AirFlyout.Tests;
+
+public class VolumeControllerTests
+{
+    private static readonly DateTimeOffset T0 = new(2025, 1, 1, 0, 0, 0, TimeSpan.Zero);
+
+    private sealed class FakeEndpoint : IVolumeEndpoint
+    {
+        public float MasterVolumeScalar { get; set; } = 0.5f;
+        public bool Mute { get; set; } = true;
+        public string DeviceName => "Speakers";
+    }
+
+    [Theory]
+    [InlineData(2, 52, false)]
+    [InlineData(-2, 48, true)]
+    public void RaisingTheVolumeUnmutesAndLoweringKeepsMute(int delta, int percent, bool muted)
+    {
+        var endpoint = new FakeEndpoint();
+        var controller = new VolumeController();
+        controller.Attach(endpoint);
+
+        var state = controller.StepVolume(delta, T0);
+
+        Assert.Equal(new AudioState(percent, muted, "Speakers"), state);
+        Assert.Equal((percent / 100f, muted), (endpoint.MasterVolumeScalar, endpoint.Mute));
+    }
+
+    [Fact]
+    public void EchoOfTheAppsOwnChangeIsDroppedAndLaterChangesAreReported()
+    {
+        var controller = new VolumeController();
+        var generation = controller.Attach(new FakeEndpoint());
+        controller.StepVolume(2, T0);
+
+        Assert.False(controller.TryProcessExternalNotification(generation, 0.52f, false, T0.AddMilliseconds(180), out _));
+        Assert.True(controller.TryProcessExternalNotification(generation, 0.3f, true, T0.AddMilliseconds(181), out var state));
+        Assert.Equal(new AudioState(30, true, "Speakers"), state);
+    }
+
+    [Fact]
+    public void NotificationFromAStaleGenerationIsRejected()
+    {
+        var controller = new VolumeController();
+        var stale = controller.Attach(new FakeEndpoint());
+        controller.Attach(new FakeEndpoint());
+
+        Assert.False(controller.TryProcessExternalNotification(stale, 0.3f, false, T0, out var state));
+        Assert.Null(state);
+    }
+
+    [Fact]
+    public void NoEndpointGivesMutedZero()
+    {
+        var controller = new VolumeController();
+
+        Assert.Equal(new AudioState(0, true, ""), controller.GetState());
+        Assert.Equal(new AudioState(0, true, ""), controller.StepVolume(5, T0));
+    }
+}
