@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Text;
 
 namespace AirFlyout.Services;
 
@@ -75,10 +74,7 @@ public sealed class TaskbarScrollService : IDisposable
     {
         var root = NativeMethods.GetAncestor(hwnd, NativeMethods.GA_ROOT);
         if (root == IntPtr.Zero) return false;
-        var sb = new StringBuilder(64);
-        NativeMethods.GetClassName(root, sb, sb.Capacity);
-        var name = sb.ToString();
-        return name == "Shell_TrayWnd" || name == "Shell_SecondaryTrayWnd";
+        return NativeMethods.GetWindowClassName(root) is "Shell_TrayWnd" or "Shell_SecondaryTrayWnd";
     }
 
     public void Dispose()
