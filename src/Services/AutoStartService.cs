@@ -1,3 +1,6 @@
+using Microsoft.Win32;
+using Windows.ApplicationModel;
+
 namespace AirFlyout.Services;
 
 /// <summary>
@@ -154,4 +157,67 @@ public enum UpdateCategory
 {
     Bugfix,
     Feature
+}
+
+/// <summary>
+/// Start with Windows. Unpackaged builds write the current user's Run key with the exe path and
+/// "--startup"; packaged builds use the package's startup task (the first one the manifest
+/// declares), whose states map onto AutoStartStatus by name because the numbers differ.
+/// Failures read as Disabled.
+/// </summary>
+public static class AutoStartService
+{
+    private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private const string RunValueName = "AirFlyout";
+
+    public static async Task<AutoStartStatus> GetStatusAsync()
+    {
+        try
+        {
+            if (AppEnvironment.IsPackagedMsix)
+            {
+                return Map((await GetStartupTaskAsync())?.State);
+            }
+
+            using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath);
+            return key?.GetValue(RunValueName) is string ? AutoStartStatus.Enabled : AutoStartStatus.Disabled;
+        }
+        catch
+        {
+            return AutoStartStatus.Disabled;
+        }
+    }
+
+    /// <summary>
+    /// Returns the state afterwards. A packaged task disabled by the user or by policy cannot be
+    /// enabled from the app; Windows then reports that state back.
+    /// </summary>
+    public static async Task<AutoStartStatus> SetEnabledAsync(bool enabled)
+    {
+        try
+        {
+            if (AppEnvironment.IsPackagedMsix)
+            {
+                var task = await GetStartupTaskAsync();
+                if (task is null) return AutoStartStatus.Disabled;
+                if (enabled) return Map(await task.RequestEnableAsync());
+                task.Disable();
+                return Map(task.State);
+            }
+
+            using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath);
+            if (enabled) key.SetValue(RunValueName, $"\"{Environment.ProcessPath}\" --startup");
+            else key.DeleteValue(RunValueName, throwOnMissingValue: false);
+        }
+        catch
+        {
+        }
+        return await GetStatusAsync();
+    }
+
+    private static async Task<StartupTask?> GetStartupTaskAsync() =>
+        (await StartupTask.GetForCurrentPackageAsync()).FirstOrDefault();
+
+    private static AutoStartStatus Map(StartupTaskState? state) =>
+        Enum.TryParse<AutoStartStatus>(state?.ToString(), out var status) ? status : AutoStartStatus.Disabled;
 }
