@@ -209,7 +209,7 @@ namespace AirFlyout
             var primaryBrush = _isDark ? DarkPrimaryText : LightPrimaryText;
             var secondaryBrush = _isDark ? DarkSecondaryText : LightSecondaryText;
             var trackBaseBrush = _isDark ? DarkTrackBg : LightTrackBg;
-            var fillColor = _settings.Accent == AccentColor.Sapphire ? SapphireBrush : _cachedAccentBrush;
+            var fillColor = _settings.Accent == HudAccentMode.Sapphire ? SapphireBrush : _cachedAccentBrush;
 
             if (sessions.Count == 0)
             {
@@ -368,10 +368,9 @@ namespace AirFlyout
                     curVol = vol;
                     fillBar.Width = Math.Max(0, barTrack.ActualWidth * vol / 100.0);
                     pctText.Text = $"{vol}";
-                    // This runs on every mouse move of a drag, so the session volume and the toast
+                    // This runs on every mouse move of a drag, so the session volume and the percent
                     // follow the cursor live.
-                    NativeMethods.SetAudioSessionVolumeByPid(captured.ProcessId, vol);
-                    ShowToast($"{captured.DisplayName} · {vol}%");
+                    UserSetAppVolume?.Invoke(captured.AppKey, vol, true);
                 }
 
                 void FinishSlider()
@@ -405,8 +404,7 @@ namespace AirFlyout
                 {
                     // The mute state is read live from Windows instead of from isAppMuted, so the
                     // toggle flips the real current state even if it changed outside the HUD.
-                    bool cur = NativeMethods.GetSessionMuteByPid(captured.ProcessId);
-                    NativeMethods.SetSessionMuteByPid(captured.ProcessId, !cur);
+                    UserToggleAppMute?.Invoke(captured.AppKey);
                     // CENTRALIZED DRAWER ENGINE semantics: Re-populate UI instantly for this app.
                     RefreshActiveDrawerTabFast(allowAsync: false);
                 };

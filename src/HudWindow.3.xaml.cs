@@ -61,7 +61,7 @@ public partial class HudWindow : Window
         var rowSelectedBg = _isDark ? DarkRowSelectedBg : LightRowSelectedBg;
         var hoverBg       = _isDark ? DarkRowHoverBg     : LightRowHoverBg;
         var trackBg       = _isDark ? DarkTrackBg       : LightTrackBg;
-        var accentBrush   = _settings.Accent == AccentTheme.Sapphire ? SapphireBrush : _cachedAccentBrush!;
+        var accentBrush   = _settings.Accent == HudAccentMode.Sapphire ? SapphireBrush : _cachedAccentBrush!;
 
         if (visible.Count == 0)
         {

@@ -56,7 +56,7 @@ public partial class HudWindow
             }
 
             if (revealHud || forceShow)
-                ClearAppVolumeTarget();
+                ClearAppVolumeTarget(restoreMasterDisplay: false);
 
             bool wasMuted = wasAppTarget ? previousMuted : _isMuted;
             double previousTarget = wasAppTarget ? previousPercent : _targetVolume;
@@ -617,7 +617,7 @@ public partial class HudWindow
             _drawerAutoCloseTimer.Stop();
             _outsideClickTimer.Stop();
             _pendingBindAppVolumeOnNextMedia = false;
-            ClearAppVolumeTarget(clearForeground: true);
+            ClearAppVolumeTarget(restoreMasterDisplay: true);
             _artScale = 1.0;
             _artScaleVel = 0.0;
             AlbumArtScale.ScaleX = 1.0;
@@ -625,7 +625,7 @@ public partial class HudWindow
             ResetPeekCardTransforms();
             if (Math.Abs(_currentTrackHeight - _baseTrackHeight) > 0.05) { _currentTrackHeight = _baseTrackHeight; ApplyTrackHeight(_currentTrackHeight); }
             if (_timelineHoverProgress > 0.005) { _timelineHoverProgress = 0; ApplyTimelineVisuals(); };
-            if (_isDeviceDrawerOpen) SetDeviceDrawerOpen(false, animate: false);
+            if (_isDeviceDrawerOpen) SetDeviceDrawerOpen(false, reposition: false);
             SetSpectrumActive(false);
             SetMiniPillVisualMode(false, false);
             Hide();
@@ -659,7 +659,7 @@ public partial class HudWindow
                 if (_isDraggingSlider) EndSliderDrag();
                 if (_isDraggingTimeline) EndTimelineDrag(false);
                 _isDraggingAppSlider = false;
-                if (_isDeviceDrawerOpen) SetDeviceDrawerOpen(false, animate: false);
+                if (_isDeviceDrawerOpen) SetDeviceDrawerOpen(false, reposition: false);
                 MiniPillHost.HorizontalAlignment = _settings.Position switch
                 {
                     HudPositionMode.BottomLeft or HudPositionMode.TopLeft => HorizontalAlignment.Left,
@@ -714,7 +714,7 @@ public partial class HudWindow
             // The interval is set before the reveal, so the status pill's 1.25 s lifetime applies
             // to this showing.
             _hideTimer.Interval = TimeSpan.FromSeconds(1.25);
-            RevealInternal(forceShow: true, refreshMedia: true);
+            RevealInternal(wasForced: true, isMini: true);
         }
 
         public void ShowForegroundAppVolume(AppAudioSessionInfo info)

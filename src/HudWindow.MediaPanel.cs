@@ -101,10 +101,10 @@ public partial class HudWindow
     {
         if (!_isDark)
         {
-            return _settings.Accent != HudAccentMode.MonoWhite ? _cachedAccentBrush : DeepInkBrush;
+            return _settings.Accent != HudAccentMode.Pure ? _cachedAccentBrush : DeepInkBrush;
         }
 
-        if (_settings.Accent == HudAccentMode.MonoWhite)
+        if (_settings.Accent == HudAccentMode.Pure)
         {
             return PureWhiteBrush;
         }
@@ -178,7 +178,7 @@ public partial class HudWindow
             // media appears later.
             if (_pendingBindAppVolumeOnNextMedia)
                 _pendingBindAppVolumeOnNextMedia = false;
-            ClearAppVolumeTarget(animated: true);
+            ClearAppVolumeTarget(restoreMasterDisplay: true);
             return prevMediaVis != MediaSection.Visibility;
         }
 
@@ -486,7 +486,7 @@ public partial class HudWindow
 
         // In MonoWhite the controls still get colour: Spotify sessions use the Spotify brush,
         // others sapphire.
-        var controlAccent = _settings.Accent == HudAccentMode.MonoWhite
+        var controlAccent = _settings.Accent == HudAccentMode.Pure
             ? (m?.Brand == MediaSourceBrand.Spotify ? BrandSpotifyBrush : SapphireBrush)
             : _cachedAccentBrush;
         var controlOff = _isDark ? DarkSecondaryText : LightSecondaryText;
@@ -547,7 +547,7 @@ public partial class HudWindow
             AppVolumeReturnText.Text = LocalizationService.T(_settings.Language, "HudAppVolReturnLabel");
         }
         if (!showDevice && _isDeviceDrawerOpen)
-            SetDeviceDrawerOpen(false, animated: false);
+            SetDeviceDrawerOpen(false, reposition: false);
 
         // The row also stays visible when a microphone is available, even with nothing else to
         // show.

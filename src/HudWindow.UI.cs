@@ -5,7 +5,6 @@ using System.Windows.Media.Animation;
 using System.Net.Http;
 using System.Text.Json;
 using AirFlyout.Services;
-using AirFlyout.Models;
 using WinRT.Interop;
 
 namespace AirFlyout
@@ -201,57 +200,6 @@ namespace AirFlyout
             // twice the alpha of the dark one (0x38 against 0x1C).
             DarkPureGlow     = Freeze(new LinearGradientBrush(Color.FromArgb(0x1C, 0xFF, 0xFF, 0xFF), Colors.Transparent, 90));
             LightPureGlow    = Freeze(new LinearGradientBrush(Color.FromArgb(0x38, 0xFF, 0xFF, 0xFF), Colors.Transparent, 90));
-        }
-
-        private void ApplyThemeToActiveWindow()
-        {
-            // Adaptive gives light only when the system is in light mode and IsBackdropSupportedOS
-            // is false; every other combination gives dark. Any Theme value other than Adaptive or
-            // Dark, including null, gives light.
-            if (_settings.Theme == "Adaptive") {
-                if (WindowsThemeDetector.IsSystemLightMode() && !IsBackdropSupportedOS()) _isDark = false;
-                else _isDark = true;
-            } else _isDark = _settings.Theme == "Dark";
-
-            // Brushes are picked once here and shared by several controls. All are frozen statics,
-            // so one instance can be assigned to many elements.
-            var selectionBrush = _isDark ? DarkRowSelectedBg : LightRowSelectedBg;
-            var secondaryBrush = _isDark ? DarkSecondaryText : LightSecondaryText;
-            var primaryBrush = _isDark ? DarkPureFill : LightPureFill;
-
-            // Each named element is null-checked, so this method can run before those elements are
-            // connected.
-            if (SpeakerSubText != null) {
-                SpeakerSubText.Foreground             = secondaryBrush;
-                SpeakerSubText.SelectionBrush         = selectionBrush;
-            }
-
-            if (SpeakerSectionTitle != null) {
-                SpeakerSectionTitle.Foreground        = primaryBrush;
-                SpeakerSectionTitle.SelectionBrush    = selectionBrush;
-            }
-
-            if (MinimalNameText != null) MinimalNameText.Foreground = primaryBrush;
-            if (MinimalProviderLabel != null) MinimalProviderLabel.Foreground = secondaryBrush;
-            if (MinimalProviderIconBadge != null) MinimalProviderIconBadge.Foreground = primaryBrush;
-
-            if (TimeCurText != null)
-                TimeCurText.Foreground = _isDark ? DarkSecondaryText : LightSecondaryText;
-
-            if (TimeTotalText != null)
-                TimeTotalText.Foreground = _isDark ? DarkMutedText : LightMutedText;
-
-            // These refresh calls come only after _isDark has its new value.
-            RefreshRepeatButton();
-
-            if (TabStripBg != null)
-                TabStripBg.Background = _isDark ? DarkTabStripBg : LightTabStripBg;
-
-            RepositionTabIndicator(false);
-
-            RefreshPlaybackPillColors();
-            RefreshRowHighlightColors();
-            if (LyricsScrollHost != null) LyricsScrollHost.ApplyTheme();
         }
     }
 }

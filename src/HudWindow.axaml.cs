@@ -911,7 +911,7 @@ namespace AirFlyout
             _timelineAnchorPosSec = _timelinePosSec;
             _timelineAnchorUtc = DateTimeOffset.UtcNow;
             UpdateTimelineFillAndLabels();
-            UpdateLiveLyricsVisual(force: true);
+            UpdateLiveLyricsVisual(forceCheck: true);
             if (commitSeek)
                 UserSeekMedia?.Invoke(ratio);
         }
@@ -934,8 +934,8 @@ namespace AirFlyout
         // ─── Device picker subview switchers ──────────────────────────────
         // Two entry points flip between the Outputs list and the Apps list.
         private void DrawerTabOutputsBtn_Click(object sender, RoutedEventArgs e)
-            => SwitchDrawerTab(showApps: false);
+            => SwitchDrawerTab(isApps: false);
         private void DrawerTabAppsBtn_Click(object sender, RoutedEventArgs e)
-            => SwitchDrawerTab(showApps: true);
+            => SwitchDrawerTab(isApps: true);
     }
 }

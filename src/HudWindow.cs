@@ -45,7 +45,7 @@ public partial class HudWindow : Window
         _activeScreen = ResolveTargetScreen();
         ApplyResponsiveMetrics(_activeScreen);
         ApplyTheme(SettingsService.ResolveIsDark(settings.Theme));
-        ApplyMediaSnapshot(_latestMedia);
+        ApplyMediaSnapshot(_latestMedia, false);
         UpdateTopMetaRow();
         VolumePercentText.Visibility = settings.ShowVolumePercent ? Visibility.Visible : Visibility.Collapsed;
         VolumePercentCol.Width = settings.ShowVolumePercent ? new GridLength(40) : new GridLength(0);
@@ -53,7 +53,7 @@ public partial class HudWindow : Window
         ConfigureSeasonalOverlay();
         SyncCardVerticalAnchor();
         UpdateBluetoothBatteryVisuals();
-        UpdateLiveLyricsVisual(force: true);
+        UpdateLiveLyricsVisual(forceCheck: true);
         SyncSpectrumActivation();
         // Called again after the battery, lyrics and spectrum updates so the anchor reflects any
         // visibility changes they made.
@@ -84,7 +84,7 @@ public partial class HudWindow : Window
         WinterSnowClipLayer.Visibility = isWinter ? Visibility.Visible : Visibility.Collapsed;
         AlbumSnowCapImage.Visibility = isWinter && !isMultiSession
             ? Visibility.Visible : Visibility.Collapsed;
-        BottomSnowImage.Height = _settings.Scale == HudScaleMode.Small ? 26
+        BottomSnowImage.Height = _settings.Scale == HudScaleMode.Compact ? 26
             : _settings.Scale == HudScaleMode.Large ? 34 : 30;
         UpdateSeasonalClips();
     }
@@ -325,7 +325,7 @@ public partial class HudWindow : Window
 
         UpdateAccentBrushes();
         UpdateBluetoothBatteryVisuals();
-        UpdateLiveLyricsVisual(force: true);
+        UpdateLiveLyricsVisual(forceCheck: true);
         ConfigureSeasonalOverlay();
         
         // 抽屉打开时随主题切换重建内容，保持深浅配色一致
@@ -498,7 +498,7 @@ public partial class HudWindow : Window
         // or word.
         _lastRenderedLyric = string.Empty;
         _lastRenderedLyricWordIdx = -2;
-        if (UpdateLiveLyricsVisual(force: true))
+        if (UpdateLiveLyricsVisual(forceCheck: true))
         {
             // Clips are refreshed only when the lyric visual changed and the full card, not the
             // mini pill, is showing.

@@ -155,6 +155,8 @@ public partial class HudWindow : Window
     private static readonly SolidColorBrush DarkTrackBg = Freeze(new SolidColorBrush(WpfColor.FromArgb(0x2a, 0xFF, 0xFF, 0xFF)));
     private static readonly SolidColorBrush DarkPureFill = Freeze(new SolidColorBrush(WpfColors.White));
     private static readonly SolidColorBrush DarkMutedFill = Freeze(new SolidColorBrush(WpfColor.FromArgb(0x99, 0xFF, 0xFF, 0xFF)));
+    private static readonly SolidColorBrush DarkMutedHover = Freeze(new SolidColorBrush(WpfColor.FromRgb(0x82, 0x82, 0x8E)));
+    private static readonly SolidColorBrush HoverFill = Freeze(new SolidColorBrush(WpfColor.FromRgb(0x74, 0xBA, 0xFF)));
     private static readonly SolidColorBrush DarkDividerBrush = Freeze(new SolidColorBrush(WpfColor.FromArgb(0x14, 0xFF, 0xFF, 0xFF)));
     private static readonly SolidColorBrush DarkArtBg = Freeze(new SolidColorBrush(WpfColor.FromArgb(0x2a, 0xFF, 0xFF, 0xFF)));
 
@@ -177,6 +179,7 @@ public partial class HudWindow : Window
     private static readonly SolidColorBrush LightTrackBg = Freeze(new SolidColorBrush(WpfColor.FromArgb(0x26, 0x00, 0x00, 0x00)));
     private static readonly SolidColorBrush LightPureFill = Freeze(new SolidColorBrush(WpfColors.Black));
     private static readonly SolidColorBrush LightMutedFill = Freeze(new SolidColorBrush(WpfColor.FromArgb(0x99, 0x00, 0x00, 0x00)));
+    private static readonly SolidColorBrush LightMutedHover = Freeze(new SolidColorBrush(WpfColor.FromRgb(0x84, 0x84, 0x90)));
     private static readonly SolidColorBrush LightDividerBrush = Freeze(new SolidColorBrush(WpfColor.FromArgb(0x14, 0x00, 0x00, 0x00)));
     private static readonly SolidColorBrush LightArtBg = Freeze(new SolidColorBrush(WpfColor.FromArgb(0x26, 0x00, 0x00, 0x00)));
 
@@ -244,7 +247,7 @@ public partial class HudWindow : Window
     private bool _drawerTabIsApps;
 
     private bool _isMuted;
-    private MicState _micState = MicState.Unsupported;
+    private MicState _micState = new(false, false);
     private byte? _bluetoothBatteryPercent;
     private System.Guid _activeDeviceContainerId = System.Guid.Empty;
     private SyncedLyrics? _activeLyrics;
