@@ -484,7 +484,7 @@ public partial class HudWindow
         ShuffleButton.Visibility = showShuffle ? Visibility.Visible : Visibility.Collapsed;
         RepeatButton.Visibility = showRepeat ? Visibility.Visible : Visibility.Collapsed;
 
-        // In MonoWhite the controls still get colour: Spotify sessions use the Spotify brush,
+        // In Pure (mono white) the controls still get colour: Spotify sessions use the Spotify brush,
         // others sapphire.
         var controlAccent = _settings.Accent == HudAccentMode.Pure
             ? (m?.Brand == MediaSourceBrand.Spotify ? BrandSpotifyBrush : SapphireBrush)
