@@ -326,7 +326,7 @@ namespace AirFlyout
                                 ? AirFlyout.Services.LocalizationService.T(this._settings.Language, "HudNumLock")
                                 : AirFlyout.Services.LocalizationService.T(this._settings.Language, "HudScrollLock");
                         var state = AirFlyout.Services.LocalizationService.T(this._settings.Language, on ? "HudStateOn" : "HudStateOff");
-                        this._hud.ShowStatusPill(name, state, accented: on, isMuted: false);
+                        this._hud.ShowStatusPill(name, state, isActive: on, isWarning: false);
                     });
                 });
             };
@@ -520,7 +520,7 @@ namespace AirFlyout
                     {
                         this._mediaRevealedForKey = true;
                         this._mediaKeyFallbackTimer?.Stop();
-                        this._hud.UpdateMedia(snapshot, mediaKeyRun: false);
+                        this._hud.UpdateMedia(snapshot, revealHud: false);
                         if (this._audioService != null)
                         {
                             this._hud.UpdateVolume(this._audioService.GetState(), true, false);
@@ -528,7 +528,7 @@ namespace AirFlyout
                     }
                     else
                     {
-                        this._hud.UpdateMedia(snapshot, mediaKeyRun: false);
+                        this._hud.UpdateMedia(snapshot, revealHud: false);
                     }
                     // Called on every change; the lookup itself ignores a track it has already
                     // requested.
@@ -547,7 +547,7 @@ namespace AirFlyout
 
             if (this._mediaService.Current.HasSession)
             {
-                this._hud.UpdateMedia(this._mediaService.Current, mediaKeyRun: false);
+                this._hud.UpdateMedia(this._mediaService.Current, revealHud: false);
             }
 
             var state = this._audioService.GetState();
@@ -582,7 +582,7 @@ namespace AirFlyout
             {
                 await System.Threading.Tasks.Task.Delay(5000);
                 var res = await AirFlyout.Services.UpdateService.CheckForUpdatesAsync();
-                if (res.Success && res.UpdateAvailable && res.LatestVersion != null)
+                if (res.CheckSucceeded && res.IsNewer && res.LatestVersion != null)
                 {
                     // Cached so a settings window opened later can still show the badge.
                     this._availableUpdate = res;
@@ -965,7 +965,7 @@ namespace AirFlyout
                     var pillName = AirFlyout.Services.LocalizationService.T(
                         this._settings.Language,
                         mic.IsMuted ? "HudMicMuted" : "HudMicLive");
-                    this._hud.ShowStatusPill(pillName, string.Empty, accented: !mic.IsMuted, isMuted: mic.IsMuted);
+                    this._hud.ShowStatusPill(pillName, string.Empty, isActive: !mic.IsMuted, isWarning: mic.IsMuted);
                     break;
                 }
                 case AirFlyout.Services.HotkeyAction.SummonHud:
