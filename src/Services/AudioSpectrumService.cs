@@ -94,11 +94,12 @@ public sealed class AudioSpectrumService : IDisposable
     /// The shared-mode mix format is 32-bit float; 16-bit PCM is read too. Channels are averaged
     /// into one ring of samples.
     /// </summary>
-    private void OnData(byte[] buffer, int bytes, WaveFormat format)
+    internal void OnData(byte[] buffer, int bytes, WaveFormat format)
     {
         var bytesPerSample = format.BitsPerSample / 8;
         var frameBytes = bytesPerSample * format.Channels;
-        if (frameBytes == 0 || bytesPerSample is not (2 or 4))
+        // WasapiCapture raises an empty call after every poll that found no packet.
+        if (frameBytes == 0 || bytes < frameBytes || bytesPerSample is not (2 or 4))
         {
             return;
         }
