@@ -5,9 +5,11 @@ namespace AirFlyout.Tests;
 
 public class AppEnvironmentTests
 {
-    [Fact]
-    public void StartupArgumentMarksAStartupTaskLaunch()
+    [Theory]
+    [InlineData(new[] { "--startup" }, true)]
+    [InlineData(new[] { "--updated" }, false)]
+    public void OnlyTheStartupArgumentMarksAStartupTaskLaunch(string[] args, bool expected)
     {
-        Assert.True(AppEnvironment.IsLaunchedByStartupTask(new[] { "--startup" }));
+        Assert.Equal(expected, AppEnvironment.IsLaunchedByStartupTask(args));
     }
 }

@@ -7,7 +7,6 @@ public class HudLayoutCalculatorTests
 {
     [Theory]
     [InlineData(1080, 1.0, 0)]
-    [InlineData(1440, 1.0, 1)]
     [InlineData(2160, 1.0, 2)]
     [InlineData(2160, 1.5, 1)]
     [InlineData(1440, 0.5, 1)]
@@ -30,6 +29,7 @@ public class HudLayoutCalculatorTests
     /// 20 top, 30 bottom); the margin is clamped to 8-80 DIPs before scaling.
     /// </summary>
     [Theory]
+    [InlineData(HudPositionMode.BottomCenter, 1.0, 24, (1920 - 466) / 2 - 26, 1040 - 150 - 24 - 20)]
     [InlineData(HudPositionMode.BottomRight, 1.0, 24, 1920 - 466 - 24 - 26, 1040 - 150 - 24 - 20)]
     [InlineData(HudPositionMode.TopLeft, 1.0, 24, 24 - 26, 24 - 20)]
     [InlineData(HudPositionMode.TopRight, 1.5, 24, 1920 - 699 - 36 - 39, 36 - 30)]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using AirFlyout.Services;
 using Xunit;
 
@@ -9,8 +10,21 @@ public class LocalizationServiceTests
     [InlineData(AppLanguageMode.Turkish, "ThemeDark", "Koyu Cam")]
     [InlineData(AppLanguageMode.English, "ThemeDark", "Dark Glass")]
     [InlineData(AppLanguageMode.English, "NoSuchKey", "NoSuchKey")]
+    [InlineData(AppLanguageMode.Auto, "ThemeDark", "Koyu Cam")]
     public void TranslatesKnownKeysAndReturnsUnknownOnes(AppLanguageMode mode, string key, string expected)
-        => Assert.Equal(expected, LocalizationService.T(mode, key));
+    {
+        // Under a Turkish UI culture, so Auto follows it and the explicit modes do not.
+        var culture = CultureInfo.CurrentUICulture;
+        CultureInfo.CurrentUICulture = new CultureInfo("tr-TR");
+        try
+        {
+            Assert.Equal(expected, LocalizationService.T(mode, key));
+        }
+        finally
+        {
+            CultureInfo.CurrentUICulture = culture;
+        }
+    }
 
     [Theory]
     [InlineData(AppLanguageMode.Turkish, "%40", "1,5 sn")]

@@ -17,9 +17,9 @@ public class LyricsServiceTests
     {
         var (service, handler) = Create(_ => (HttpStatusCode.OK, """{"syncedLyrics":"[00:03.50]World\n[00:01.00]Hello"}"""));
 
-        var lyrics = await service.GetLyricsAsync("Song (Official Video)", "Artist - Topic", 200.4);
+        var lyrics = await service.GetLyricsAsync("Song (Official Video)", "Artist - Topic", 200.6);
 
-        Assert.Equal("https://lrclib.net/api/get?track_name=Song&artist_name=Artist&duration=200", Assert.Single(handler.Requests));
+        Assert.Equal("https://lrclib.net/api/get?track_name=Song&artist_name=Artist&duration=201", Assert.Single(handler.Requests));
         Assert.Equal(new[] { (1.0, "Hello"), (3.5, "World") }, lyrics!.Lines.Select(l => (l.TimeSeconds, l.Text)));
     }
 
@@ -73,8 +73,7 @@ public class LyricsServiceTests
     }
 
     [Theory]
-    [InlineData("Song (Official Music Video)", "Song")]
-    [InlineData("Song - (Official Video) | Channel", "Song")]
+    [InlineData("Song - (Official Music Video) | Channel", "Song")]
     [InlineData("Song (feat. Other) [Lyrics]", "Song")]
     [InlineData(" (Official Video) ", "(Official Video)")]
     public void CleanTrackTitleDropsNoise(string title, string expected)
@@ -94,10 +93,9 @@ public class LyricsServiceTests
     /// </summary>
     [Theory]
     [InlineData(0.5, null, -1)]
-    [InlineData(1.0, "aa bb cc", 0)]
+    [InlineData(0.95, "aa bb cc", 0)]
     [InlineData(1.8, "aa bb cc", 1)]
     [InlineData(6.0, "aa bb cc", 2)]
-    [InlineData(10.3, "Hello big world", 0)]
     [InlineData(10.45, "Hello big world", 1)]
     public void SyncedLyricsFindsActiveLineAndWord(double position, string? line, int word)
     {

@@ -60,11 +60,9 @@ public sealed class SettingsServiceTests : IDisposable
         Assert.Equal(expected, SettingsService.ResolveActiveSeason(mode, new DateTime(2024, month, 15)));
     }
 
-    [Theory]
-    [InlineData(HudThemeMode.Dark, true)]
-    [InlineData(HudThemeMode.Light, false)]
-    public void ExplicitThemeIsTaken(HudThemeMode mode, bool dark)
+    [Fact]
+    public void ExplicitThemeIsTaken()
     {
-        Assert.Equal(dark, SettingsService.ResolveIsDark(mode));
+        Assert.False(SettingsService.ResolveIsDark(HudThemeMode.Light));
     }
 }

@@ -31,7 +31,8 @@ public class UpdateServiceTests
     [InlineData(HttpStatusCode.BadGateway, "", false, "HTTP_502")]
     [InlineData(HttpStatusCode.OK, """{"tag_name":"v3.5.0","prerelease":true}""", false, "BAD_TAG")]
     [InlineData(HttpStatusCode.OK, "not json", false, "NETWORK")]
-    public async Task NoUsableReleaseGivesAnErrorCode(HttpStatusCode status, string body, bool succeeded, string error)
+    [InlineData(HttpStatusCode.OK, """{"tag_name":"v3.4.0","prerelease":false}""", true, null)]
+    public async Task NoUpdateIsOfferedWithoutANewerUsableRelease(HttpStatusCode status, string body, bool succeeded, string? error)
     {
         var result = await Check(status, body);
 
@@ -54,7 +55,7 @@ public class UpdateServiceTests
     [Theory]
     [InlineData("# sums\nABCDEF0123456789ABCDEF0123456789ABCDEF0123456789ABCDEF0123456789  AirFlyout.exe", "abcdef0123456789abcdef0123456789abcdef0123456789abcdef0123456789")]
     [InlineData("zzcdef0123456789abcdef0123456789abcdef0123456789abcdef0123456789", null)]
-    [InlineData("abcdef  AirFlyout.exe", null)]
+    [InlineData("abcdef0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef  AirFlyout.exe", null)]
     public void ParseSha256HexTakesTheFirstHashToken(string content, string? expected)
         => Assert.Equal(expected, UpdateService.ParseSha256Hex(content));
 

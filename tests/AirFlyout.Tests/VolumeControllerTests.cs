@@ -14,19 +14,35 @@ public class VolumeControllerTests
         public string DeviceName => "Speakers";
     }
 
+    /// <summary>The volume keys step from 50%; the HUD slider sets a level.</summary>
     [Theory]
-    [InlineData(2, 52, false)]
-    [InlineData(-2, 48, true)]
-    public void RaisingTheVolumeUnmutesAndLoweringKeepsMute(int delta, int percent, bool muted)
+    [InlineData(false, 2, 52, false)]
+    [InlineData(false, -2, 48, true)]
+    [InlineData(true, 30, 30, false)]
+    [InlineData(true, 0, 0, true)]
+    public void StepUpOrAPositiveLevelUnmutesAndOtherwiseMuteStays(bool slider, int value, int percent, bool muted)
     {
         var endpoint = new FakeEndpoint();
         var controller = new VolumeController();
         controller.Attach(endpoint);
 
-        var state = controller.StepVolume(delta, T0);
+        var state = slider ? controller.SetVolume(value, T0) : controller.StepVolume(value, T0);
 
         Assert.Equal(new AudioState(percent, muted, "Speakers"), state);
         Assert.Equal((percent / 100f, muted), (endpoint.MasterVolumeScalar, endpoint.Mute));
+    }
+
+    [Fact]
+    public void ToggleMuteFlipsTheEndpointsMuteAndKeepsTheLevel()
+    {
+        var endpoint = new FakeEndpoint();
+        var controller = new VolumeController();
+        controller.Attach(endpoint);
+
+        Assert.Equal(new AudioState(50, false, "Speakers"), controller.ToggleMute(T0));
+        Assert.False(endpoint.Mute);
+        Assert.True(controller.ToggleMute(T0).IsMuted);
+        Assert.True(endpoint.Mute);
     }
 
     [Fact]
