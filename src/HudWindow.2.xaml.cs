@@ -198,13 +198,13 @@ namespace AirFlyout
         private void PopulateAppMixerList(IReadOnlyList<AppAudioSessionInfo>? preloaded = null)
         {
             DeviceListStack.Children.Clear();
-            // Without a preloaded list, this fetches synchronously. With one, the cache still gets
-            // the same list and a fresh timestamp.
+            // Without a preloaded list, this fetches synchronously. With one, the cache gets the
+            // same list and keeps the timestamp of the fetch that produced it.
             var sessions = preloaded ?? RequestAppAudioSessions?.Invoke() ?? Array.Empty<AppAudioSessionInfo>();
 
             // Update cache so subsequent ShowHud calls skip the COM call.
             _cachedDrawerApps = sessions;
-            _cachedDrawerAppsTick64 = Environment.TickCount64;
+            if (preloaded == null) _cachedDrawerAppsTick64 = Environment.TickCount64;
 
             var primaryBrush = _isDark ? DarkPrimaryText : LightPrimaryText;
             var secondaryBrush = _isDark ? DarkSecondaryText : LightSecondaryText;

@@ -21,7 +21,7 @@ public partial class HudWindow : Window
         // The cache holds the full list, hidden devices included, stamped with the tick of the
         // fetch.
         _cachedDrawerDevices = devices;
-        _cachedDrawerDevicesTick64 = Environment.TickCount64;
+        if (preloaded == null) _cachedDrawerDevicesTick64 = Environment.TickCount64;
 
         // The default device is always listed, even when its id is in HiddenOutputIds.
         var visible = devices
