@@ -395,7 +395,7 @@ public partial class HudWindow
         PeekCard2Slide.BeginAnimation(TranslateTransform.YProperty, null);
         PeekCard2.BeginAnimation(UIElement.OpacityProperty, null);
         PeekCard2Slide.Y = PeekCard2RestY;
-        PeekCard2.Opacity = LyricsVisualLeadSec;
+        PeekCard2.Opacity = 0.34;
     }
 
     private void ApplyFileDrawerDeck(MediaSnapshot snapshot)

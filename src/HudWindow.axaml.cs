@@ -487,7 +487,7 @@ namespace AirFlyout
         private void PeekCard2_MouseEnter(object sender, MouseEventArgs e)
             => AnimatePeekCard(PeekCard2, PeekCard2Slide, PeekCard2RestY - 3.5, 0.62);
         private void PeekCard2_MouseLeave(object sender, MouseEventArgs e)
-            => AnimatePeekCard(PeekCard2, PeekCard2Slide, PeekCard2RestY, LyricsVisualLeadSec);
+            => AnimatePeekCard(PeekCard2, PeekCard2Slide, PeekCard2RestY, 0.34);
 
         private void PeekCard1_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {

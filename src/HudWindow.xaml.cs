@@ -101,7 +101,7 @@ public partial class HudWindow : Window
         new GradientStop(WpfColors.White, 0.0),
         new GradientStop(WpfColors.White, 0.82),
         new GradientStop(WpfColors.Transparent, 1.0)
-    }, new WpfPoint(0.5, 0), new WpfPoint(0.5, 1)));
+    }, new WpfPoint(0.0, 0.5), new WpfPoint(1.0, 0.5)));
     /// <summary>
     /// Horizontal mask that is transparent at both edges and fully opaque from 6 % to 94 % of the
     /// width. On a 200 px wide marquee that is a 12 px fade on each side.
