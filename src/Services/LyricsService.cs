@@ -186,9 +186,10 @@ public sealed class LyricsService : IDisposable
             if (offsetMatch.Success &&
                 double.TryParse(offsetMatch.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var offsetMs))
             {
-                // The offset is in milliseconds, so +500 becomes 0.5 s. It applies only to lines
-                // that come after the tag, and a later tag replaces an earlier one.
-                globalOffsetSec = offsetMs / 1000d;
+                // The offset is in milliseconds and a positive one shows lines sooner, so +500
+                // becomes -0.5 s. It applies only to lines that come after the tag, and a later tag
+                // replaces an earlier one.
+                globalOffsetSec = -offsetMs / 1000d;
                 continue;
             }
 

@@ -54,7 +54,7 @@ public class LyricsServiceTests
 
     [Theory]
     [InlineData("[00:05.5][00:01.00]Chorus\n[00:03]Verse", "1:Chorus|3:Verse|5.5:Chorus")]
-    [InlineData("[00:01]A\n[offset:-500]\n[00:02.25]B [00:09] text", "1:A|1.75:B [00:09] text")]
+    [InlineData("[00:01]A\n[offset:-500]\n[00:02.25]B [00:09] text", "1:A|2.75:B [00:09] text")]
     [InlineData("\uFEFF[ar:Someone]\n[01:02.345]Late", "62.345:Late")]
     public void ParseLrcReadsTimestampsAndOffsets(string lrc, string expected)
     {
@@ -69,7 +69,7 @@ public class LyricsServiceTests
         var line = Assert.Single(LyricsService.ParseLrc("[offset:+500]\n[00:10.00]Hello <00:10.50>big <00:11.00>world"));
 
         Assert.Equal("Hello big world", line.Text);
-        Assert.Equal(new[] { new LyricWord(10.5, "Hello"), new LyricWord(11, "big"), new LyricWord(11.5, "world") }, line.Words);
+        Assert.Equal(new[] { new LyricWord(9.5, "Hello"), new LyricWord(10, "big"), new LyricWord(10.5, "world") }, line.Words);
     }
 
     [Theory]
