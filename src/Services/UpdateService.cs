@@ -29,7 +29,7 @@ public static class UpdateService
     private static readonly HttpClient Http = CreateClient();
 
     /// <summary>
-    /// Private repo fallback: <c>gh-release://vX.Y.Z</c> — app downloads via authenticated gh CLI.
+    /// Private repo fallback: <c>gh-release://&lt;tag&gt;</c> — app downloads via authenticated gh CLI.
     /// </summary>
     private const string GhPrivateScheme = "gh-release://";
 
@@ -349,7 +349,7 @@ public static class UpdateService
 
             // Downstream downloads also go through gh CLI (gh-release:// scheme).
             // Public GitHub asset URLs would fail authentication.
-            string versionTag = "v" + latest.ToString(3);
+            string versionTag = tag;
             string? downloadUrl = null;
             string? checksumUrl = null;
             bool exeSeen = false;
@@ -379,8 +379,8 @@ public static class UpdateService
                 }
             }
 
-            // The tag is rebuilt as vX.Y.Z from the parsed version, so "v3.4" becomes "v3.4.0". It
-            // is checked again with ParseTagVersion before it reaches gh. The exe and the checksum
+            // The tag is kept as gh reported it, so "3.4" or "v3.4.0+build" still names the release.
+            // It is checked again with ParseTagVersion before it reaches gh. The exe and the checksum
             // share one URL because gh picks the asset by --pattern at download time.
             downloadUrl = exeSeen ? GhPrivateScheme + versionTag : null;
             checksumUrl = checksumSeen ? GhPrivateScheme + versionTag : null;
@@ -630,7 +630,8 @@ public static class UpdateService
 
                     var outTask = proc.StandardOutput.ReadToEndAsync(ct);
                     var errTask = proc.StandardError.ReadToEndAsync(ct);
-                    await proc.WaitForExitAsync(ct);
+                    try { await proc.WaitForExitAsync(ct); }
+                    catch (OperationCanceledException) { try { proc.Kill(entireProcessTree: true); } catch { } return null; }
                     await outTask;
                     await errTask;
 
