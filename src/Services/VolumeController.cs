@@ -171,8 +171,9 @@ internal sealed class VolumeController
 
             var percent = Math.Clamp((int)System.Math.Round(masterScalar * 100.0), 0, 100);
 
-            // Notifications arriving inside the echo window after a local change are dropped
-            // instead of being reported as external changes.
+            // Inside the echo window after a local change, its own notifications are dropped: the
+            // echo of the expected values, and an earlier write's notification while the endpoint
+            // still holds them. Any other change is reported as external.
             if (nowUtc <= _suppressEchoUntilUtc)
             {
                 if (percent == _expectedPercent && muted == _expectedMuted)
@@ -181,8 +182,18 @@ internal sealed class VolumeController
                     return false;
                 }
 
-                state = null;
-                return false;
+                try
+                {
+                    if (Math.Clamp((int)System.Math.Round(_endpoint.MasterVolumeScalar * 100.0), 0, 100) == _expectedPercent
+                        && _endpoint.Mute == _expectedMuted)
+                    {
+                        state = null;
+                        return false;
+                    }
+                }
+                catch
+                {
+                }
             }
 
             state = new AudioState(percent, muted, _endpoint.DeviceName, _endpoint.ContainerId);

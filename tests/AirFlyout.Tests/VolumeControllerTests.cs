@@ -46,14 +46,23 @@ public class VolumeControllerTests
     }
 
     [Fact]
-    public void EchoOfTheAppsOwnChangeIsDroppedAndLaterChangesAreReported()
+    public void EchoOfTheAppsOwnChangeIsDroppedAndOtherChangesAreReported()
     {
+        var endpoint = new FakeEndpoint();
         var controller = new VolumeController();
-        var generation = controller.Attach(new FakeEndpoint());
+        var generation = controller.Attach(endpoint);
         controller.StepVolume(2, T0);
 
+        // The unmute write's own notification comes before the level write's echo.
+        Assert.False(controller.TryProcessExternalNotification(generation, 0.5f, false, T0.AddMilliseconds(5), out _));
         Assert.False(controller.TryProcessExternalNotification(generation, 0.52f, false, T0.AddMilliseconds(180), out _));
         Assert.True(controller.TryProcessExternalNotification(generation, 0.3f, true, T0.AddMilliseconds(181), out var state));
+        Assert.Equal(new AudioState(30, true, "Speakers"), state);
+
+        // Another app's change inside the echo window is reported too.
+        controller.StepVolume(-2, T0.AddSeconds(1));
+        (endpoint.MasterVolumeScalar, endpoint.Mute) = (0.3f, true);
+        Assert.True(controller.TryProcessExternalNotification(generation, 0.3f, true, T0.AddSeconds(1).AddMilliseconds(100), out state));
         Assert.Equal(new AudioState(30, true, "Speakers"), state);
     }
 
