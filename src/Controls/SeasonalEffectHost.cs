@@ -276,7 +276,7 @@ public sealed class SeasonalEffectHost : FrameworkElement
     private Particle CreateParticle(int index, double w, double h, bool randomY)
     {
         var typeRoll = _rng.NextDouble();
-        var particle = _activeSeason switch
+        return _activeSeason switch
         {
             HudSeasonalMode.Winter => CreateSnowParticle(index, w, h, randomY, typeRoll),
             HudSeasonalMode.Spring => CreateSakuraParticle(index, w, h, randomY, typeRoll),
@@ -284,7 +284,6 @@ public sealed class SeasonalEffectHost : FrameworkElement
             HudSeasonalMode.Autumn => CreateAutumnParticle(index, w, h, randomY, typeRoll),
             _ => default
         };
-        return particle;
     }
 
     // -----------------------------
@@ -380,19 +379,19 @@ public sealed class SeasonalEffectHost : FrameworkElement
     {
         // Slots 0-3 are large, slow, non-pulsing light spots on bucket 0. Other slots use buckets
         // 1-3 in turn, matching the four summer brushes.
-        var isTimerSparkle = index < 4;
+        var isLargeSpot = index < 4;
         return new Particle
         {
             X = _rng.NextDouble() * w,
             Y = randomY ? _rng.NextDouble() * h : h + 8 + _rng.NextDouble() * 16,
             Vx = -2 + _rng.NextDouble() * 4.0,
-            Vy = isTimerSparkle ? -(4.5 + _rng.NextDouble() * 3.5) : -(9 + _rng.NextDouble() * 9.0),
-            Size = isTimerSparkle ? 8.5 + _rng.NextDouble() * 5.5 : 1.5 + _rng.NextDouble() * 1.5,
+            Vy = isLargeSpot ? -(4.5 + _rng.NextDouble() * 3.5) : -(9 + _rng.NextDouble() * 9.0),
+            Size = isLargeSpot ? 8.5 + _rng.NextDouble() * 5.5 : 1.5 + _rng.NextDouble() * 1.5,
             Phase = _rng.NextDouble() * Math.PI * 2,
             Freq = 1.2 + _rng.NextDouble() * 1.0,
-            SwayAmp = isTimerSparkle ? 10.0 : 6.0,
-            Bucket = isTimerSparkle ? 0 : 1 + (index % 3),
-            Kind = isTimerSparkle ? 1 : 0
+            SwayAmp = isLargeSpot ? 10.0 : 6.0,
+            Bucket = isLargeSpot ? 0 : 1 + (index % 3),
+            Kind = isLargeSpot ? 1 : 0
         };
     }
 

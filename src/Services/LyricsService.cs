@@ -172,11 +172,11 @@ public sealed class LyricsService : IDisposable
         var rawLines = lrcText.Split(LineBreakSeparators, StringSplitOptions.RemoveEmptyEntries);
         double globalOffsetSec = 0d;
 
-        foreach (var rawLineRef in rawLines)
+        foreach (var untrimmedLine in rawLines)
         {
             // U+FEFF is not whitespace to Trim, so a leading byte order mark needs its own
             // TrimStart.
-            var rawLine = rawLineRef.Trim().TrimStart('\uFEFF');
+            var rawLine = untrimmedLine.Trim().TrimStart('\uFEFF');
             if (rawLine.Length == 0 || rawLine[0] != '[')
             {
                 continue;
@@ -249,10 +249,10 @@ public sealed class LyricsService : IDisposable
             // A line with several leading timestamps becomes one entry per time. Word timings are
             // kept only when there is a single timestamp, because they are absolute times for one
             // occurrence.
-            foreach (var standardTime in lineTimes)
+            foreach (var lineTime in lineTimes)
             {
                 lines.Add(new LyricLine(
-                    Math.Max(0d, standardTime + globalOffsetSec),
+                    Math.Max(0d, lineTime + globalOffsetSec),
                     cleanText,
                     lineTimes.Count == 1 ? words : null));
             }

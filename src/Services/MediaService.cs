@@ -228,16 +228,16 @@ public sealed class MediaService : IDisposable
             if (chosen is null) _pinnedSessionAppId = null; // it went away — drop the pin
         }
 
-        GlobalSystemMediaTransportControlsSession? getCurrent = null;
-        try { getCurrent = _manager.GetCurrentSession(); } catch { }
+        GlobalSystemMediaTransportControlsSession? systemCurrentSession = null;
+        try { systemCurrentSession = _manager.GetCurrentSession(); } catch { }
 
         // 2. Prefer a session that's actually PLAYING over a merely-current paused one.
         if (chosen is null)
         {
-            if (getCurrent is not null && IsSessionPlaying(getCurrent))
+            if (systemCurrentSession is not null && IsSessionPlaying(systemCurrentSession))
             {
-                chosen = getCurrent;
-                chosenIdx = IndexOfSession(sessions, getCurrent);
+                chosen = systemCurrentSession;
+                chosenIdx = IndexOfSession(sessions, systemCurrentSession);
             }
             else
             {
@@ -252,7 +252,7 @@ public sealed class MediaService : IDisposable
         if (chosen is null)
         {
             // sessions is non-empty here, so the fallback always yields a session.
-            chosen = getCurrent ?? sessions[0];
+            chosen = systemCurrentSession ?? sessions[0];
             chosenIdx = IndexOfSession(sessions, chosen);
         }
 
@@ -626,12 +626,12 @@ public sealed class MediaService : IDisposable
                         continue;
                     }
 
-                    var preview = await FetchBackgroundPreviewAsync(rawList[i], i, seq);
+                    var fetched = await FetchBackgroundPreviewAsync(rawList[i], i, seq);
                     if (_disposed || seq < Interlocked.Read(ref _refreshSeq)) return;
                     // A background preview asks for another pass when it is playing but has no
                     // metadata yet, or when its art was a browser placeholder.
-                    if (preview.needsArtRefresh) needsBgRefresh = true;
-                    if (preview.preview is not null) dispSessions.Add(preview.preview);
+                    if (fetched.needsArtRefresh) needsBgRefresh = true;
+                    if (fetched.preview is not null) dispSessions.Add(fetched.preview);
                 }
 
                 if (needsBgRefresh) ScheduleBackgroundRefresh();
@@ -839,7 +839,7 @@ public sealed class MediaService : IDisposable
                     return (cachedArt.img, cachedArt.accent, false);
             }
 
-            if (size == 0 || size > (ulong)MaxThumbnailBytes)
+            if (size == 0 || size > MaxThumbnailBytes)
                 return (null, null, false);
 
             using var src = stream.AsStreamForRead();
@@ -1057,25 +1057,25 @@ public sealed class MediaService : IDisposable
         // red by more than 40.
         if (cc.a <= 200 || cc.b <= 150 || cc.b <= cc.r + 40) return false;
 
-        int hue1 = 0, hue2 = 0, hue3 = 0;
+        int redCount = 0, greenCount = 0, yellowCount = 0;
         for (int i = 0; i + 3 < w * h * 4; i += 4)
         {
             byte bv = bgra[i], gv = bgra[i + 1], rv = bgra[i + 2];
             if (bgra[i + 3] < 180) continue;
-            if (rv > 180 && gv < 110 && bv < 100) hue1++;      // red
-            else if (gv > 130 && rv < 115 && bv < 115) hue2++;  // green
-            else if (rv > 200 && gv > 155 && bv < 95) hue3++;   // yellow
+            if (rv > 180 && gv < 110 && bv < 100) redCount++;      // red
+            else if (gv > 130 && rv < 115 && bv < 115) greenCount++;  // green
+            else if (rv > 200 && gv > 155 && bv < 95) yellowCount++;   // yellow
         }
         // All three hue groups need at least 3 opaque pixels; otherwise the tile is treated as
         // real art.
-        return hue1 >= 3 && hue2 >= 3 && hue3 >= 3;
+        return redCount >= 3 && greenCount >= 3 && yellowCount >= 3;
     }
 
     /// <summary>
     /// Alpha is ignored. Each colour channel may differ by at most 20.
     /// </summary>
-    internal static bool Sim((byte b, byte g, byte r, byte a) a, (byte b, byte g, byte r, byte a) b)
-        => Math.Abs(a.r - b.r) <= 20 && Math.Abs(a.g - b.g) <= 20 && Math.Abs(a.b - b.b) <= 20;
+    internal static bool Sim((byte b, byte g, byte r, byte a) first, (byte b, byte g, byte r, byte a) second)
+        => Math.Abs(first.r - second.r) <= 20 && Math.Abs(first.g - second.g) <= 20 && Math.Abs(first.b - second.b) <= 20;
 
     // ── Vibrant accent extraction ────────────────────────────────────────────
 
@@ -1121,8 +1121,8 @@ public sealed class MediaService : IDisposable
             // 0.14–0.94), add no weight.
             if (alpha < 128) continue;
             int max = Math.Max(r, Math.Max(g, b));
-            int min2 = Math.Min(r, Math.Min(g, b));
-            double satPart = max > 0 ? (max - min2) / (double)max : 0;
+            int min = Math.Min(r, Math.Min(g, b));
+            double satPart = max > 0 ? (max - min) / (double)max : 0;
             double luma = (0.299 * r + 0.587 * g + 0.114 * b) / 255.0;
             if (luma < 0.14 || luma > 0.94) continue;
 
@@ -1144,8 +1144,8 @@ public sealed class MediaService : IDisposable
         // (205,123,41). A peak of 1 or less is left alone to avoid a huge scale.
         if (colorPeak < 175 && colorPeak > 1.0)
         {
-            const double blackRefGoal = 205.0;
-            double scale = blackRefGoal / colorPeak;
+            const double targetPeak = 205.0;
+            double scale = targetPeak / colorPeak;
             fR = Math.Min(255, fR * scale);
             fG = Math.Min(255, fG * scale);
             fB = Math.Min(255, fB * scale);

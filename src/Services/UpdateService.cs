@@ -205,7 +205,7 @@ public static class UpdateService
             string tag = root.TryGetProperty("tag_name", out var tagEl) ? tagEl.GetString() ?? "" : "";
             string? htmlUrl = root.TryGetProperty("html_url", out var h) ? h.GetString() : null;
             string? trustedPage = IsTrustedGitHubUrl(htmlUrl) ? htmlUrl : null;
-            string? body2 = root.TryGetProperty("body", out var b) ? b.GetString() : null;
+            string? releaseNotes = root.TryGetProperty("body", out var b) ? b.GetString() : null;
 
             var latest = ParseTagVersion(tag);
             // A prerelease marked as latest is rejected just like an unparseable tag. The release
@@ -232,17 +232,17 @@ public static class UpdateService
                 foreach (var asset in assets.EnumerateArray())
                 {
                     string name = asset.TryGetProperty("name", out var n) ? n.GetString() ?? "" : "";
-                    string? expectedDownloadUrl =
+                    string? assetDownloadUrl =
                         asset.TryGetProperty("browser_download_url", out var du) ? du.GetString() : null;
                     // Assets whose download URL fails the host check are skipped before name
                     // matching, so they can never be chosen.
-                    if (!IsTrustedGitHubUrl(expectedDownloadUrl)) { continue; }
+                    if (!IsTrustedGitHubUrl(assetDownloadUrl)) { continue; }
 
                     // The first trusted .exe and the first trusted .sha256 win, and later matches
                     // are ignored. Size is recorded only when positive.
                     if (downloadUrl is null && name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                     {
-                        downloadUrl = expectedDownloadUrl;
+                        downloadUrl = assetDownloadUrl;
                         assetName = name;
                         if (asset.TryGetProperty("size", out var sizeEl) && sizeEl.TryGetInt64(out var sz) && sz > 0)
                         {
@@ -251,7 +251,7 @@ public static class UpdateService
                     }
                     else if (checksumUrl is null && name.EndsWith(".sha256", StringComparison.OrdinalIgnoreCase))
                     {
-                        checksumUrl = expectedDownloadUrl;
+                        checksumUrl = assetDownloadUrl;
                     }
                 }
             }
@@ -260,7 +260,7 @@ public static class UpdateService
             bool newer = latest > current;
             // Positional order: success, newer, current, latest, download URL, release page,
             // notes, error (none), checksum URL, asset name, size.
-            return new UpdateCheckResult(true, newer, current, latest, downloadUrl, trustedPage, body2, null, checksumUrl, assetName, assetSize);
+            return new UpdateCheckResult(true, newer, current, latest, downloadUrl, trustedPage, releaseNotes, null, checksumUrl, assetName, assetSize);
         }
         catch
         {
@@ -342,14 +342,13 @@ public static class UpdateService
             string tag = root.TryGetProperty("tagName", out var tagEl) ? tagEl.GetString() ?? "" : "";
             string? htmlUrl = root.TryGetProperty("url", out var h) ? h.GetString() : null;
             string? trustedPage = IsTrustedGitHubUrl(htmlUrl) ? htmlUrl : null;
-            string? body2 = root.TryGetProperty("body", out var b) ? b.GetString() : null;
+            string? releaseNotes = root.TryGetProperty("body", out var b) ? b.GetString() : null;
 
             var latest = ParseTagVersion(tag);
             if (latest is null || prerelease) { return null; }
 
             // Downstream downloads also go through gh CLI (gh-release:// scheme).
             // Public GitHub asset URLs would fail authentication.
-            string versionTag = tag;
             string? downloadUrl = null;
             string? checksumUrl = null;
             bool exeSeen = false;
@@ -382,11 +381,11 @@ public static class UpdateService
             // The tag is kept as gh reported it, so "3.4" or "v3.4.0+build" still names the release.
             // It is checked again with ParseTagVersion before it reaches gh. The exe and the checksum
             // share one URL because gh picks the asset by --pattern at download time.
-            downloadUrl = exeSeen ? GhPrivateScheme + versionTag : null;
-            checksumUrl = checksumSeen ? GhPrivateScheme + versionTag : null;
+            downloadUrl = exeSeen ? GhPrivateScheme + tag : null;
+            checksumUrl = checksumSeen ? GhPrivateScheme + tag : null;
 
             bool newer = latest > current;
-            return new UpdateCheckResult(true, newer, current, latest, downloadUrl, trustedPage, body2, null, checksumUrl, assetName, assetSizeBytes);
+            return new UpdateCheckResult(true, newer, current, latest, downloadUrl, trustedPage, releaseNotes, null, checksumUrl, assetName, assetSizeBytes);
         }
         catch
         {
@@ -705,10 +704,9 @@ public static class UpdateService
         // gh.exe occasionally holds the file for a brief moment right after it finishes
         // writing (antivirus scan, child-process handle inheritance). Instead of failing the
         // whole update on the first transient error, retry the download a couple of times.
-        bool ghDownloaded = false;
-        // ghDownloaded marks success for both the gh path and the HTTP path.
-        const int ghMaxAttempts = 3;
-        for (int attempt = 1; attempt <= ghMaxAttempts && !ghDownloaded; attempt++)
+        bool downloadSucceeded = false;
+        const int maxDownloadAttempts = 3;
+        for (int attempt = 1; attempt <= maxDownloadAttempts && !downloadSucceeded; attempt++)
         {
             // Always start each attempt from a clean destination so a partially-written file
             // from the previous try (or a stale .new from a crashed previous run) can't leak in.
@@ -771,7 +769,7 @@ public static class UpdateService
 
                     if (proc.ExitCode == 0 && File.Exists(newPath) && HasValidPeHeader(newPath))
                     {
-                        ghDownloaded = true;
+                        downloadSucceeded = true;
                     }
                 }
                 else
@@ -820,17 +818,17 @@ public static class UpdateService
                         // acceptance test.
                         if (File.Exists(newPath) && HasValidPeHeader(newPath))
                         {
-                            ghDownloaded = true;
+                            downloadSucceeded = true;
                         }
                     }
                 }
             }
             catch
             {
-                ghDownloaded = false;
+                downloadSucceeded = false;
             }
 
-            if (!ghDownloaded && attempt < ghMaxAttempts)
+            if (!downloadSucceeded && attempt < maxDownloadAttempts)
             {
                 // Waits 800 ms after the first failure and 1,600 ms after the second, with no wait
                 // after the last.
@@ -838,7 +836,7 @@ public static class UpdateService
             }
         }
 
-        if (!ghDownloaded)
+        if (!downloadSucceeded)
         {
             // Never let a half-downloaded file linger around.
             try { if (File.Exists(newPath)) { File.Delete(newPath); } } catch { }
