@@ -222,8 +222,8 @@ public partial class HudWindow
             // the two drift apart, the render loop can be kept at the interactive rate, or slowed,
             // while a value is still moving.
             if (Math.Abs((_isMuted ? 0 : _targetVolume) - _displayedVolume) >= 0.08) return true;
-            double traget = _isHoveringSlider ? _baseTrackHeight + 2 : _baseTrackHeight;
-            if (Math.Abs(traget - _currentTrackHeight) > 0.05) return true;
+            double trackTarget = _isHoveringSlider ? _baseTrackHeight + 2 : _baseTrackHeight;
+            if (Math.Abs(trackTarget - _currentTrackHeight) > 0.05) return true;
             if (Math.Abs(_targetOpacity - _currentOpacity) >= 0.005) return true;
             if (Math.Abs(_targetScale - _currentScale) >= 0.0008 || Math.Abs(_scaleVel) >= 0.005) return true;
             if (Math.Abs(_targetSlide - _currentSlide) >= 0.08 || Math.Abs(_slideVel) >= 0.5) return true;
@@ -294,14 +294,14 @@ public partial class HudWindow
                 _currentOpacity += oDelta * (1 - Math.Exp(-oK * dt));
                 unsettled = true;
             }
-            double opacityRounded = Math.Clamp(_currentOpacity, 0, 1);
-            if (Math.Abs(opacityRounded - _lastAppliedOpacity) > 0.001)
+            double opacityClamped = Math.Clamp(_currentOpacity, 0, 1);
+            if (Math.Abs(opacityClamped - _lastAppliedOpacity) > 0.001)
             {
-                _lastAppliedOpacity = opacityRounded;
-                OuterGrid.Opacity = opacityRounded;
+                _lastAppliedOpacity = opacityClamped;
+                OuterGrid.Opacity = opacityClamped;
                 // A fading-out card stays clickable until its opacity drops below 0.2; the mini
                 // pill never takes clicks here.
-                OuterGrid.IsHitTestVisible = !_isMiniPillMode && (_isVisibleHud || opacityRounded >= 0.2);
+                OuterGrid.IsHitTestVisible = !_isMiniPillMode && (_isVisibleHud || opacityClamped >= 0.2);
             }
 
             double springK = fast ? 420 : 260;
@@ -359,7 +359,6 @@ public partial class HudWindow
                 else if (Math.Abs(AlbumArtScale.ScaleX - _artScale) > 0.0001)
                 { AlbumArtScale.ScaleX = _artScale; AlbumArtScale.ScaleY = _artScale; }
             }
-            double currentVol = _displayedVolume;
 
             // ------ 静音：自定义左右抖动（0.28s · X 位移曲线）------
             if (_muteShakeTime >= 0)
@@ -421,13 +420,13 @@ public partial class HudWindow
                 var live = _settings.LiveAudioSpectrum && RequestAudioSpectrum != null
                     ? RequestAudioSpectrum()
                     : (false, 0, 0, 0);
-                if (live.Item1)
+                if (live.hasBands)
                 {
                     // The 0.72 exponent lifts quiet bands; a level of 0.25 becomes about 0.37. Bar
                     // heights then range from 3.2 to about 14.6 px.
-                    double z1 = Math.Pow(Math.Clamp(live.Item2, 0, 1), 0.72);
-                    double z2 = Math.Pow(Math.Clamp(live.Item3, 0, 1), 0.72);
-                    double z3 = Math.Pow(Math.Clamp(live.Item4, 0, 1), 0.72);
+                    double z1 = Math.Pow(Math.Clamp(live.low, 0, 1), 0.72);
+                    double z2 = Math.Pow(Math.Clamp(live.mid, 0, 1), 0.72);
+                    double z3 = Math.Pow(Math.Clamp(live.high, 0, 1), 0.72);
                     hGoal1 = 3.2 + 10.8 * z1;
                     hGoal2 = 3.2 + 11.4 * z2;
                     hGoal3 = 3.2 + 10.6 * z3;
@@ -484,8 +483,8 @@ public partial class HudWindow
             {
                 // Drawer progress is linear in time: 0.40 s to open and 0.30 s to close at normal
                 // speed.
-                double dir = _drawerTarget > _drawerProgress ? (fast ? 0.24 : 0.40) : (fast ? 0.20 : 0.30);
-                double delta = dt / dir;
+                double drawerSpanSec = _drawerTarget > _drawerProgress ? (fast ? 0.24 : 0.40) : (fast ? 0.20 : 0.30);
+                double delta = dt / drawerSpanSec;
                 _drawerProgress = _drawerTarget > _drawerProgress
                     ? Math.Min(1, _drawerProgress + delta)
                     : Math.Max(0, _drawerProgress - delta);
@@ -503,8 +502,8 @@ public partial class HudWindow
             double hoverTarget = _timelineDurSec > 1 && (_isHoveringTimeline || _isDraggingTimeline) ? 1 : 0;
             if (Math.Abs(hoverTarget - _timelineHoverProgress) > 0.001)
             {
-                double hDir = hoverTarget > _timelineHoverProgress ? (fast ? 0.22 : 0.30) : (fast ? 0.18 : 0.28);
-                double delta = dt / hDir;
+                double hoverSpanSec = hoverTarget > _timelineHoverProgress ? (fast ? 0.22 : 0.30) : (fast ? 0.18 : 0.28);
+                double delta = dt / hoverSpanSec;
                 _timelineHoverProgress = hoverTarget > _timelineHoverProgress
                     ? Math.Min(1, _timelineHoverProgress + delta)
                     : Math.Max(0, _timelineHoverProgress - delta);

@@ -61,14 +61,14 @@ public partial class HudWindow : Window
         var rowSelectedBg = _isDark ? DarkRowSelectedBg : LightRowSelectedBg;
         var hoverBg       = _isDark ? DarkRowHoverBg     : LightRowHoverBg;
         var trackBg       = _isDark ? DarkTrackBg       : LightTrackBg;
-        var accentBrush   = _settings.Accent == HudAccentMode.Sapphire ? SapphireBrush : _cachedAccentBrush!;
+        var accentBrush   = _settings.Accent == HudAccentMode.Sapphire ? SapphireBrush : _cachedAccentBrush;
 
         if (visible.Count == 0)
         {
             DeviceListStack.Children.Add(new TextBlock
             {
                 Text = LocalizationService.T(_settings.Language, "HudNoDevices"),
-                Foreground = (Brush)secondaryText,
+                Foreground = secondaryText,
                 FontSize = 11.5,
                 FontWeight = FontWeights.SemiBold,
                 Margin = new Thickness(10, 8, 10, 8)
@@ -76,14 +76,13 @@ public partial class HudWindow : Window
             return;
         }
 
-        foreach (var dev in visible)
+        foreach (var device in visible)
         {
-            var captured = dev;
             // Once an optimistic id is set, it decides the selected row instead of IsDefault. This
             // way the row shows as selected before the system reports the new default.
             bool isSelected = !string.IsNullOrEmpty(_optimisticSelectedDeviceId)
-                ? string.Equals(captured.Id, _optimisticSelectedDeviceId, StringComparison.OrdinalIgnoreCase)
-                : captured.IsDefault;
+                ? string.Equals(device.Id, _optimisticSelectedDeviceId, StringComparison.OrdinalIgnoreCase)
+                : device.IsDefault;
 
             var rowGrid = new Grid { Margin = new Thickness(6, 5, 8, 5) };
             rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -92,7 +91,7 @@ public partial class HudWindow : Window
 
             var iconPath = new Path
             {
-                Data = captured.Kind switch
+                Data = device.Kind switch
                 {
                     AudioDeviceKind.Headphones => HeadphonesIconGeom,
                     AudioDeviceKind.Monitor    => MonitorIconGeom,
@@ -108,7 +107,7 @@ public partial class HudWindow : Window
             var iconBorder = new Border
             {
                 Width = 24, Height = 24, CornerRadius = new CornerRadius(12),
-                Background = (Brush)(isSelected ? accentBrush : trackBg),
+                Background = isSelected ? accentBrush : trackBg,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 9, 0),
                 Child = iconPath
@@ -119,16 +118,16 @@ public partial class HudWindow : Window
             var textStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             textStack.Children.Add(new TextBlock
             {
-                Text = captured.ShortName,
-                Foreground = (Brush)primaryText,
+                Text = device.ShortName,
+                Foreground = primaryText,
                 FontSize = 12, FontWeight = FontWeights.Bold, TextTrimming = TextTrimming.CharacterEllipsis
             });
-            if (!string.IsNullOrWhiteSpace(captured.DetailName))
+            if (!string.IsNullOrWhiteSpace(device.DetailName))
             {
                 textStack.Children.Add(new TextBlock
                 {
-                    Text = captured.DetailName,
-                    Foreground = (Brush)secondaryText,
+                    Text = device.DetailName,
+                    Foreground = secondaryText,
                     FontSize = 10.5, FontWeight = FontWeights.SemiBold,
                     TextTrimming = TextTrimming.CharacterEllipsis,
                     Margin = new Thickness(0, 0.5, 0, 0)
@@ -145,9 +144,9 @@ public partial class HudWindow : Window
             };
 
             // A device with an empty ContainerId never gets a battery lookup.
-            if (_settings.ShowBluetoothBattery && captured.ContainerId != Guid.Empty)
+            if (_settings.ShowBluetoothBattery && device.ContainerId != Guid.Empty)
             {
-                byte? batt = RequestCachedBattery?.Invoke(captured.ContainerId);
+                byte? batt = RequestCachedBattery?.Invoke(device.ContainerId);
                 if (batt is not null)
                 {
                     var critBrush = _isDark ? MicMutedIconBrush : LightDangerBrush;
@@ -155,7 +154,7 @@ public partial class HudWindow : Window
                     actionsPanel.Children.Add(new TextBlock
                     {
                         Text = LocalizationService.FormatPercent(_settings.Language, batt.Value),
-                        Foreground = (Brush)(batt.Value <= 15 ? critBrush : batt.Value <= 25 ? warnBrush : secondaryText),
+                        Foreground = batt.Value <= 15 ? critBrush : batt.Value <= 25 ? warnBrush : secondaryText,
                         FontSize = 10.5, FontWeight = FontWeights.Bold,
                         VerticalAlignment = VerticalAlignment.Center,
                         Margin = new Thickness(0, 0, 6, 0)
@@ -163,12 +162,12 @@ public partial class HudWindow : Window
                 }
             }
 
-            bool isFavDrawer = _settings.FavoriteOutputIds.Contains(captured.Id, StringComparer.OrdinalIgnoreCase);
+            bool isFavDrawer = _settings.FavoriteOutputIds.Contains(device.Id, StringComparer.OrdinalIgnoreCase);
             var favStarDrawer = new Path
             {
                 Data = isFavDrawer ? StarFilledGeom : StarOutlineGeom,
                 Width = 11, Height = 11, Stretch = Stretch.Uniform,
-                Fill = isFavDrawer ? (_isDark ? FavoriteStarBrush : LightStarBrush) : (Brush)secondaryText,
+                Fill = isFavDrawer ? (_isDark ? FavoriteStarBrush : LightStarBrush) : secondaryText,
                 Opacity = isFavDrawer ? 0.96 : 0.62
             };
 
@@ -185,7 +184,7 @@ public partial class HudWindow : Window
             favButtonDrawer.MouseLeftButtonUp += (_, args) =>
             {
                 args.Handled = true;
-                UserToggleFavoriteOutput?.Invoke(captured.Id);
+                UserToggleFavoriteOutput?.Invoke(device.Id);
                 // No preloaded list is passed, so the rebuild fetches devices again to show the
                 // new favourite state.
                 PopulateDeviceList();
@@ -230,8 +229,8 @@ public partial class HudWindow : Window
                 {
                     // Set before the rebuild below, so the rebuilt list already marks this row as
                     // selected.
-                    _optimisticSelectedDeviceId = captured.Id;
-                    UserSelectOutputDevice?.Invoke(captured.Id);
+                    _optimisticSelectedDeviceId = device.Id;
+                    UserSelectOutputDevice?.Invoke(device.Id);
                     PopulateDeviceList();
                 }
                 // The close timer is armed even when the row was already selected. It only starts

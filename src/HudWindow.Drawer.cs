@@ -48,7 +48,7 @@ namespace AirFlyout
             UpdateDrawerTabVisuals();
             if (_isDeviceDrawerOpen)
             {
-                // CENTRALIZED DRAWER ENGINE SEMANTICS: Tab switching uses the SAME
+                // Tab switching uses the SAME
                 // fast memory snapshot pipeline as the open-drawer initial load.
                 // This ensures the new tab's heading and items render instantly from
                 // cached memory state, without ever showing empty headings.
@@ -202,14 +202,14 @@ namespace AirFlyout
             // same list and keeps the timestamp of the fetch that produced it.
             var sessions = preloaded ?? RequestAppAudioSessions?.Invoke() ?? Array.Empty<AppAudioSessionInfo>();
 
-            // Update cache so subsequent ShowHud calls skip the COM call.
+            // Update cache so the next drawer refresh can paint from it without the COM call.
             _cachedDrawerApps = sessions;
             if (preloaded == null) _cachedDrawerAppsTick64 = Environment.TickCount64;
 
             var primaryBrush = _isDark ? DarkPrimaryText : LightPrimaryText;
             var secondaryBrush = _isDark ? DarkSecondaryText : LightSecondaryText;
             var trackBaseBrush = _isDark ? DarkTrackBg : LightTrackBg;
-            var fillColor = _settings.Accent == HudAccentMode.Sapphire ? SapphireBrush : _cachedAccentBrush;
+            var fillBrush = _settings.Accent == HudAccentMode.Sapphire ? SapphireBrush : _cachedAccentBrush;
 
             if (sessions.Count == 0)
             {
@@ -224,13 +224,13 @@ namespace AirFlyout
                 return;
             }
 
-            foreach (var captured in sessions)
+            foreach (var session in sessions)
             {
                 // These are per-row copies. curVol is updated by drags, so a later SizeChanged
                 // redraws the fill at the dragged level. A mute change rebuilds the row instead of
                 // updating isAppMuted.
-                bool isAppMuted = captured.IsMuted;
-                int curVol = captured.VolumePercent;
+                bool isAppMuted = session.IsMuted;
+                int curVol = session.VolumePercent;
 
                 // Column widths are fixed: the name gets 96px and trims with an ellipsis, the
                 // percent gets 28px, and the bar takes what is left.
@@ -269,7 +269,7 @@ namespace AirFlyout
                 // App name
                 var appLabel = new TextBlock
                 {
-                    Text = captured.DisplayName,
+                    Text = session.DisplayName,
                     Foreground = primaryBrush,
                     FontSize = 11.5,
                     FontWeight = FontWeights.Bold,
@@ -281,14 +281,14 @@ namespace AirFlyout
                 appRow.Children.Add(appLabel);
 
                 // Volume bar (draggable track). Sized via SizeChanged so that
-                // preset='auto' on width= doesn't collapse the fill to 0px.
+                // an auto width (Width="Auto") doesn't collapse the fill to 0px.
                 var fillBar = new Border
                 {
                     CornerRadius = new CornerRadius(2.5),
                     HorizontalAlignment = HorizontalAlignment.Left,
                     Background = isAppMuted
                         ? (_isDark ? DarkMutedFill : LightMutedFill)
-                        : fillColor
+                        : fillBrush
                 };
                 var barTrack = new Border
                 {
@@ -323,7 +323,7 @@ namespace AirFlyout
                 appRow.Children.Add(pctText);
 
                 // Size the fill bar when the track actually lays out. Binding width to
-                // preset='auto' (with width=0) makes it invisible on the first paint.
+                // Width="Auto" (ActualWidth 0) makes it invisible on the first paint.
                 barTrack.SizeChanged += (_, __) =>
                 {
                     // A muted row always shows a 4px stub, whatever the volume. Example: a 120px
@@ -336,7 +336,7 @@ namespace AirFlyout
                     : HoverFill;
                 barHit.MouseLeave += (_, __) => fillBar.Background = isAppMuted
                     ? (_isDark ? DarkMutedFill : LightMutedFill)
-                    : fillColor;
+                    : fillBrush;
 
                 var draggingApp = false;
                 barHit.MouseLeftButtonDown += (_, e) =>
@@ -370,7 +370,7 @@ namespace AirFlyout
                     pctText.Text = $"{vol}";
                     // This runs on every mouse move of a drag, so the session volume and the percent
                     // follow the cursor live.
-                    UserSetAppVolume?.Invoke(captured.AppKey, vol, true);
+                    UserSetAppVolume?.Invoke(session.AppKey, vol, true);
                 }
 
                 void FinishSlider()
@@ -385,7 +385,7 @@ namespace AirFlyout
                     // would see a drag in progress and skip the list.
                     _isDraggingAppSlider = false;
 
-                    // CENTRALIZED DRAWER ENGINE: One fast-path call repopulates from
+                    // One fast-path call repopulates from
                     // cache instantly, then async-refreshes mute states from Windows.
                     RefreshActiveDrawerTabFast(allowAsync: true);
                 }
@@ -404,8 +404,8 @@ namespace AirFlyout
                 {
                     // The mute state is read live from Windows instead of from isAppMuted, so the
                     // toggle flips the real current state even if it changed outside the HUD.
-                    UserToggleAppMute?.Invoke(captured.AppKey);
-                    // CENTRALIZED DRAWER ENGINE semantics: Re-populate UI instantly for this app.
+                    UserToggleAppMute?.Invoke(session.AppKey);
+                    // Re-populate UI instantly for this app.
                     RefreshActiveDrawerTabFast(allowAsync: false);
                 };
 

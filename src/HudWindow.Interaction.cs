@@ -280,9 +280,9 @@ namespace AirFlyout
             if (handle == IntPtr.Zero) return;
 
             var screen = _activeScreen ?? ResolveTargetScreen();
-            var cWidth = screen.WorkingArea;
-            int px = cWidth.Left + cWidth.Width / 2;
-            int py = cWidth.Top + cWidth.Height / 2;
+            var workArea = screen.WorkingArea;
+            int px = workArea.Left + workArea.Width / 2;
+            int py = workArea.Top + workArea.Height / 2;
             // DPI is sampled at the center of the target screen's working area, so the scale is
             // the target monitor's, not that of the monitor the window currently sits on.
             double dpiScale = NativeMethods.GetDpiScaleForPoint(px, py);
@@ -293,7 +293,7 @@ namespace AirFlyout
             double currentDipHeight = ActualHeight > 0 ? ActualHeight : 148.0;
 
             var (left, top) = HudLayoutCalculator.ComputePhysicalPosition(
-                new HudRect(cWidth.Left, cWidth.Top, cWidth.Width, cWidth.Height),
+                new HudRect(workArea.Left, workArea.Top, workArea.Width, workArea.Height),
                 currentDipWidth,
                 currentDipHeight,
                 dpiScale,
@@ -573,7 +573,7 @@ namespace AirFlyout
             ApplyLocalAppVolumeUi(row.VolumePercent, row.IsMuted);
         }
 
-        /// <summary>Updates the volume bar + mini fill to reflect a per-app state without touching _lastAudioState.Master*.</summary>
+        /// <summary>Updates the volume bar + mini fill to reflect a per-app state without touching _masterPercentCache/_masterMutedCache.</summary>
         private void ApplyLocalAppVolumeUi(int percent, bool muted)
         {
             // _targetVolume keeps the unmuted percent while the text shows 0 when muted. The

@@ -308,7 +308,7 @@ public partial class HudWindow
         }
 
         ApplyPlatformBrandBadge(snapshot.Brand);
-        ApplyFileDrawerDeck(snapshot);
+        ApplySessionDeck(snapshot);
         UpdateShuffleRepeatVisuals();
         // Forcing on a new track redraws the line even if the new track's first line matches the
         // old one.
@@ -398,7 +398,7 @@ public partial class HudWindow
         PeekCard2.Opacity = 0.34;
     }
 
-    private void ApplyFileDrawerDeck(MediaSnapshot snapshot)
+    private void ApplySessionDeck(MediaSnapshot snapshot)
     {
         var sessions = snapshot.Sessions;
         bool hasMultiple = sessions is { Count: > 1 };
@@ -442,7 +442,7 @@ public partial class HudWindow
         _peekCard1SessionIdx = s1.Index;
         PeekCard1.Width = w1;
         PeekCard1.Height = artH;
-        PeekCard1Image.Source = (ImageSource)s1.Thumbnail;
+        PeekCard1Image.Source = s1.Thumbnail;
         PeekCard1.ToolTip = string.IsNullOrWhiteSpace(s1.Artist) ? s1.Title : $"{s1.Title} — {s1.Artist}";
         PeekCard1.Visibility = Visibility.Visible;
         ApplyRoundedClip(PeekCard1Clip, w1, artH, 9);
@@ -454,7 +454,7 @@ public partial class HudWindow
             _peekCard2SessionIdx = s2.Index;
             PeekCard2.Width = w2;
             PeekCard2.Height = artH;
-            PeekCard2Image.Source = (ImageSource)s2.Thumbnail;
+            PeekCard2Image.Source = s2.Thumbnail;
             PeekCard2.ToolTip = string.IsNullOrWhiteSpace(s2.Artist) ? s2.Title : $"{s2.Title} — {s2.Artist}";
             PeekCard2.Visibility = Visibility.Visible;
             ApplyRoundedClip(PeekCard2Clip, w2, artH, 8);

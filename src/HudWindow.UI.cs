@@ -97,25 +97,25 @@ namespace AirFlyout
 
             // Marquee fading MASK (left solid → right transparent)
             // This mask completely handles transparency, so background strips MUST be opaque
-            var mqGs = new GradientStopCollection();
+            var rightFadeStops = new GradientStopCollection();
             // An opacity mask reads only alpha, so Black means fully shown and Transparent fully
             // hidden. The content stays solid to 88% of the width, then fades out over the last
             // 12%.
-            mqGs.Add(new GradientStop(Colors.Black, 0.0));
-            mqGs.Add(new GradientStop(Colors.Black, 0.88));
-            mqGs.Add(new GradientStop(Colors.Transparent, 1.0));
+            rightFadeStops.Add(new GradientStop(Colors.Black, 0.0));
+            rightFadeStops.Add(new GradientStop(Colors.Black, 0.88));
+            rightFadeStops.Add(new GradientStop(Colors.Transparent, 1.0));
             // Start and end points at y = 0.5 make the gradient run purely across the width, the
             // same at every height.
-            MarqueeRightFadeMask = Freeze(new LinearGradientBrush(mqGs, new Point(0, 0.5), new Point(1, 0.5)));
+            MarqueeRightFadeMask = Freeze(new LinearGradientBrush(rightFadeStops, new Point(0, 0.5), new Point(1, 0.5)));
 
-            var const_mqGs = new GradientStopCollection();
+            var edgeFadeStops = new GradientStopCollection();
             // This fades on both edges: in over the first 6% of the width and out over the last
             // 10%, so content passing either edge dissolves instead of being cut.
-            const_mqGs.Add(new GradientStop(Colors.Transparent, 0.0));
-            const_mqGs.Add(new GradientStop(Colors.Black, 0.06));
-            const_mqGs.Add(new GradientStop(Colors.Black, 0.90));
-            const_mqGs.Add(new GradientStop(Colors.Transparent, 1.00));
-            MarqueeFadeMask = Freeze(new LinearGradientBrush(const_mqGs, new Point(0, 0.5), new Point(1, 0.5)));
+            edgeFadeStops.Add(new GradientStop(Colors.Transparent, 0.0));
+            edgeFadeStops.Add(new GradientStop(Colors.Black, 0.06));
+            edgeFadeStops.Add(new GradientStop(Colors.Black, 0.90));
+            edgeFadeStops.Add(new GradientStop(Colors.Transparent, 1.00));
+            MarqueeFadeMask = Freeze(new LinearGradientBrush(edgeFadeStops, new Point(0, 0.5), new Point(1, 0.5)));
 
             // Drawer Transition Mask (opaque top 72% → transparent bottom)
             var drawerGs = new GradientStopCollection();

@@ -96,7 +96,7 @@ public partial class HudWindow : Window
     {
         double w = RootCardGrid.ActualWidth;
         double h = RootCardGrid.ActualHeight;
-        double r = Math.Clamp((double)_settings.CornerRadius, 12d, 28d);
+        double r = Math.Clamp(_settings.CornerRadius, 12d, 28d);
         // The seasonal overlay gets the size even when it is zero; the card clips below wait until
         // layout has given the grid a real size.
         SeasonalOverlay.UpdateClip(w, h, r);
@@ -204,8 +204,8 @@ public partial class HudWindow : Window
         _albumArtSize = metrics.AlbumArtSize;
         AlbumArtBorder.Width = metrics.AlbumArtSize;
         AlbumArtBorder.Height = metrics.AlbumArtSize;
-        // The file drawer deck is rebuilt because its layout depends on the new album art size.
-        if (_latestMedia is not null) ApplyFileDrawerDeck(_latestMedia);
+        // The session deck is rebuilt because its layout depends on the new album art size.
+        if (_latestMedia is not null) ApplySessionDeck(_latestMedia);
 
         // Update Fonts
         TrackTitleText.FontSize = metrics.TitleFontSize;
@@ -345,7 +345,7 @@ public partial class HudWindow : Window
             : (_isDark ? DarkPrimaryText : LightPrimaryText);
 
         // Resolve accent color.
-        (bool IsDark, HudAccentMode Acc, MediaColor? Single) cacheKey = (_isDark, _settings.Accent,
+        (bool IsDark, HudAccentMode Accent, MediaColor? AlbumAccent) cacheKey = (_isDark, _settings.Accent,
             _settings.Accent == HudAccentMode.AdaptiveAlbum ? _latestMedia?.AccentColor : null);
         if (!_cachedGlowKey.Equals(cacheKey))
         {
@@ -356,7 +356,7 @@ public partial class HudWindow : Window
                 HudAccentMode.Sapphire => SapphireBrush,
                 HudAccentMode.Violet => VioletBrush,
                 HudAccentMode.Emerald => EmeraldBrush,
-                HudAccentMode.AdaptiveAlbum when cacheKey.Single is { } c => Freeze(new SolidColorBrush(EnsureContrastForTheme(c, _isDark))),
+                HudAccentMode.AdaptiveAlbum when cacheKey.AlbumAccent is { } c => Freeze(new SolidColorBrush(EnsureContrastForTheme(c, _isDark))),
                 _ => _isDark ? DarkPureFill : LightPureFill
             };
             _cachedAccentBrush = newFill;

@@ -214,10 +214,10 @@ public partial class HudWindow : Window
     private bool _isDark = true;
     private long _lastThemeCheckTick64;
     /// <summary>
-    /// Tuple equality compares all three members, including a null background. A change in any one
-    /// of theme, accent mode or background colour therefore gives a different key.
+    /// Tuple equality compares all three members, including a null album accent. A change in any one
+    /// of theme, accent mode or album accent colour therefore gives a different key.
     /// </summary>
-    private (bool isDark, HudAccentMode mode, WpfColor? bg) _cachedGlowKey;
+    private (bool isDark, HudAccentMode mode, WpfColor? albumAccent) _cachedGlowKey;
 
     private IReadOnlyList<AudioDeviceInfo>? _cachedDrawerDevices;
     private long _cachedDrawerDevicesTick64;
