@@ -695,7 +695,7 @@ public partial class HudWindow
             // Check fullscreen rule before showing
             var fsState = FullscreenDetector.Detect(NativeMethods.MonitorFromPoint(
                 new NativeMethods.POINT { X = _activeScreen.WorkingArea.Left + _activeScreen.WorkingArea.Width / 2,
-                                          Y = _activeScreen.WorkingArea.Top + _activeScreen.WorkingArea.Height / 2 }, 0x00000002));
+                                          Y = _activeScreen.WorkingArea.Top + _activeScreen.WorkingArea.Height / 2 }, NativeMethods.MONITOR_DEFAULTTONEAREST));
             var rule = FullscreenDetector.ResolveRule(fsState, _settings.HideInFullscreen, _settings.EnableGameMiniPill, _settings.FullscreenRules);
             // A Hide rule returns before any text, colors or timers change.
             if (rule == FullscreenAppRule.Hide) return;

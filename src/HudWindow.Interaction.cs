@@ -56,8 +56,7 @@ namespace AirFlyout
                         X = screen.WorkingArea.Left + screen.WorkingArea.Width / 2,
                         Y = screen.WorkingArea.Top + screen.WorkingArea.Height / 2
                     };
-                    // 2 = MONITOR_DEFAULTTONEAREST
-                    IntPtr hScreen = NativeMethods.MonitorFromPoint(screenCenter, 2u);
+                    IntPtr hScreen = NativeMethods.MonitorFromPoint(screenCenter, NativeMethods.MONITOR_DEFAULTTONEAREST);
                     var info = FullscreenDetector.Detect(hScreen);
                     rule = FullscreenDetector.ResolveRule(info, _settings.HideInFullscreen, _settings.EnableGameMiniPill, _settings.FullscreenRules);
                     _cachedFullscreenRule = rule;
@@ -302,7 +301,7 @@ namespace AirFlyout
 
             // SWP_NOSIZE | SWP_NOACTIVATE: the window only moves, the 0×0 size is ignored and
             // focus is not taken. Passing HWND_TOPMOST re-asserts topmost on every reposition.
-            const uint swpNoSizeNoActivate = 0x0001 | 0x0010;
+            const uint swpNoSizeNoActivate = NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOACTIVATE;
             NativeMethods.SetWindowPos(handle, NativeMethods.HWND_TOPMOST,
                 left, top, 0, 0,
                 swpNoSizeNoActivate);
