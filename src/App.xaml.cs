@@ -249,7 +249,7 @@ namespace AirFlyout
                 this._spectrumService?.NotifyAudioDeviceChanged();
                 // A new output device may have a different Bluetooth container, so the cached
                 // battery value is bypassed.
-                this.RefreshBluetoothBatteryAsync(state.ContainerId, forceRefresh: true);
+                this.RefreshBluetoothBattery(state.ContainerId, forceRefresh: true);
                 this.Dispatcher.BeginInvoke(() =>
                 {
                     this._hud?.UpdateVolume(state, true, false);
@@ -566,7 +566,7 @@ namespace AirFlyout
                 this._hud.UpdateVolume(state, true, true);
             }
 
-            this.RefreshBluetoothBatteryAsync(state.ContainerId, forceRefresh: false);
+            this.RefreshBluetoothBattery(state.ContainerId, forceRefresh: false);
             this.TriggerLyricsLookupIfNeeded(this._mediaService.Current);
             AirFlyout.Services.NativeMethods.TrimMemory();
             // Store builds never check for updates themselves.
@@ -630,7 +630,7 @@ namespace AirFlyout
                     }
                     if (this._audioService != null)
                     {
-                        this.RefreshBluetoothBatteryAsync(this._audioService.GetState().ContainerId, forceRefresh: false);
+                        this.RefreshBluetoothBattery(this._audioService.GetState().ContainerId, forceRefresh: false);
                     }
                     this.RefreshTrayMenuText();
                 };
@@ -971,7 +971,7 @@ namespace AirFlyout
                 case AirFlyout.Services.HotkeyAction.SummonHud:
                 {
                     var state = this._audioService.GetState();
-                    this.RefreshBluetoothBatteryAsync(state.ContainerId, forceRefresh: false);
+                    this.RefreshBluetoothBattery(state.ContainerId, forceRefresh: false);
                     this._hud.UpdateVolume(state, true, true);
                     break;
                 }
@@ -1050,7 +1050,7 @@ namespace AirFlyout
             return visible;
         }
 
-        private void RefreshBluetoothBatteryAsync(System.Guid containerId, bool forceRefresh)
+        private void RefreshBluetoothBattery(System.Guid containerId, bool forceRefresh)
         {
             // Every call takes a new sequence number, including calls that only clear the value.
             // Any query still in flight then sees a newer number and drops its result, so only the
