@@ -318,11 +318,10 @@ namespace AirFlyout
                             return;
                         }
                         var on = AirFlyout.Services.NativeMethods.IsLockKeyOn(vk);
-                        // 0x14 is VK_CAPITAL and 0x90 is VK_NUMLOCK. Any other key code is
-                        // labelled Scroll Lock.
-                        var name = vk == 0x14
+                        // Any key code other than Caps Lock and Num Lock is labelled Scroll Lock.
+                        var name = vk == AirFlyout.Services.NativeMethods.VK_CAPITAL
                             ? AirFlyout.Services.LocalizationService.T(this._settings.Language, "HudCapsLock")
-                            : vk == 0x90
+                            : vk == AirFlyout.Services.NativeMethods.VK_NUMLOCK
                                 ? AirFlyout.Services.LocalizationService.T(this._settings.Language, "HudNumLock")
                                 : AirFlyout.Services.LocalizationService.T(this._settings.Language, "HudScrollLock");
                         var state = AirFlyout.Services.LocalizationService.T(this._settings.Language, on ? "HudStateOn" : "HudStateOff");
@@ -392,13 +391,12 @@ namespace AirFlyout
                     // Each media key press re-arms the reveal. Stop followed by Start restarts the
                     // full 320 ms interval.
                     this._mediaRevealedForKey = false;
-                    if (vk == 0xB1)
+                    if (vk == AirFlyout.Services.NativeMethods.VK_PREV_TRACK)
                     {
-                        // 0xB1 is VK_MEDIA_PREV_TRACK and slides one way; 0xB0 is
-                        // VK_MEDIA_NEXT_TRACK and slides the other.
+                        // Previous track slides one way, next track the other.
                         this._hud?.SetNextTrackSlideDirection(-1);
                     }
-                    else if (vk == 0xB0)
+                    else if (vk == AirFlyout.Services.NativeMethods.VK_NEXT_TRACK)
                     {
                         this._hud?.SetNextTrackSlideDirection(1);
                     }
