@@ -48,8 +48,8 @@ namespace AirFlyout
             UpdateDrawerTabVisuals();
             if (_isDeviceDrawerOpen)
             {
-                // Tab switching uses the SAME
-                // fast memory snapshot pipeline as the open-drawer initial load.
+                // Tab switching uses the SAME fast memory snapshot pipeline as the open-drawer
+                // initial load.
                 // This ensures the new tab's heading and items render instantly from
                 // cached memory state, without ever showing empty headings.
                 RefreshActiveDrawerTabFast(allowAsync: true);
@@ -385,8 +385,8 @@ namespace AirFlyout
                     // would see a drag in progress and skip the list.
                     _isDraggingAppSlider = false;
 
-                    // One fast-path call repopulates from
-                    // cache instantly, then async-refreshes mute states from Windows.
+                    // One fast-path call repopulates from cache instantly, then async-refreshes
+                    // mute states from Windows.
                     RefreshActiveDrawerTabFast(allowAsync: true);
                 }
 
